@@ -156,6 +156,7 @@ namespace TeleMedX
             {
                 image1.Source = new BitmapImage(new Uri(op.FileName));
                 image1.LayoutTransform = null;
+                scale = 1;
                 Random rnd = new Random();
                 string number = rnd.Next().ToString();
                 this.curImg = number + ".png";
