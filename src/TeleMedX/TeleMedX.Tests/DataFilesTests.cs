@@ -19,7 +19,7 @@ namespace TeleMedX.Tests
                     fields++;
             }
             Assert.True(fields > 0);
-            Assert.NotEqual("", xm.GetElementById("clinik_id").InnerText);
+            Assert.NotEqual("", xm.SelectSingleNode("//*[@id='clinik_id']").InnerText);
 
             XmlDocument lb = new XmlDocument();
             lb.Load("data/localbase.xml");

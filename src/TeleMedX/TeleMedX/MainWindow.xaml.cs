@@ -99,46 +99,50 @@ namespace TeleMedX
         {
             string appDir = System.IO.Path.GetDirectoryName(path) + "/";
 
-            for (int i = 0; i < list.Count; i++)
+            try
             {
-                var host = "http://results-server.example/get.php?id="+list[i].code;
-                var webrequest = WebRequest.Create(host);
-                webrequest.Method = "GET";
-                var webResponse = webrequest.GetResponse();
-                Console.WriteLine(((HttpWebResponse)webResponse).StatusDescription);
+                for (int i = 0; i < list.Count; i++)
+                {
+                    var host = "https://results-server.example/get.php?id="+list[i].code;
+                    var webrequest = WebRequest.Create(host);
+                    webrequest.Method = "GET";
+                    var webResponse = webrequest.GetResponse();
+                    Console.WriteLine(((HttpWebResponse)webResponse).StatusDescription);
 
-                var dataStream = webResponse.GetResponseStream();
-                var reader = new StreamReader(dataStream);
-                var returnContent = reader.ReadToEnd();
+                    var dataStream = webResponse.GetResponseStream();
+                    var reader = new StreamReader(dataStream);
+                    var returnContent = reader.ReadToEnd();
 
-                reader.Close();
-                dataStream.Close();
-                webResponse.Close();
-                if (returnContent != "") {
-                    list[i].result = true;
-                    list[i].resultText = returnContent;
-                    XmlDocument xm = new XmlDocument();
-                    xm.Load(appDir + "data/localbase.xml");
-                    XmlNodeList elemList = xm.GetElementsByTagName("lbelem");
-                    for (int j = 0; j < elemList.Count; j++)
-                    {
-                        if (elemList.Item(j).Attributes.GetNamedItem("lb_code").InnerText == list[i].code) {
-                            if (elemList.Item(j).Attributes.GetNamedItem("lb_result") != null)
-                            {
-                                elemList[j].Attributes.GetNamedItem("lb_result").InnerText = returnContent;
-                            }
-                            else {
-                                XmlAttribute attr = xm.CreateAttribute("lb_result");
-                                attr.InnerText = returnContent;
-                                elemList[j].Attributes.Append(attr);
-                            }
+                    reader.Close();
+                    dataStream.Close();
+                    webResponse.Close();
+                    if (returnContent != "") {
+                        list[i].result = true;
+                        list[i].resultText = returnContent;
+                        XmlDocument xm = new XmlDocument();
+                        xm.Load(appDir + "data/localbase.xml");
+                        XmlNodeList elemList = xm.GetElementsByTagName("lbelem");
+                        for (int j = 0; j < elemList.Count; j++)
+                        {
+                            if (elemList.Item(j).Attributes.GetNamedItem("lb_code").InnerText == list[i].code) {
+                                if (elemList.Item(j).Attributes.GetNamedItem("lb_result") != null)
+                                {
+                                    elemList[j].Attributes.GetNamedItem("lb_result").InnerText = returnContent;
+                                }
+                                else {
+                                    XmlAttribute attr = xm.CreateAttribute("lb_result");
+                                    attr.InnerText = returnContent;
+                                    elemList[j].Attributes.Append(attr);
+                                }
                             
+                            }
                         }
+                        xm.Save(appDir + "data/localbase.xml");
                     }
-                    xm.Save(appDir + "data/localbase.xml");
+                    dataGrid1.Items.Refresh();
                 }
-                dataGrid1.Items.Refresh();
             }
+            catch (WebException ex) { MessageBox.Show("Сервер недоступен: " + ex.Message); }
         }
     }
 }

@@ -82,17 +82,20 @@ namespace TeleMedX
 
         private void button1_Click(object sender, RoutedEventArgs e)
         {
-            
-            string ms = new System.Net.WebClient().DownloadString("http://results-server.example/delimg.php?id=" + this.textBoxCode.Text);
-            for (int n = 0; n < comboBox1.Items.Count;n++ )
+            try
             {
-                sendDataImg(appDir + "data/" + comboBox1.Items[n]);
+                string ms = new System.Net.WebClient().DownloadString("https://results-server.example/delimg.php?id=" + this.textBoxCode.Text);
+                for (int n = 0; n < comboBox1.Items.Count;n++ )
+                {
+                    sendDataImg(appDir + "data/" + comboBox1.Items[n]);
+                }
+
+                this.saveData();
+                string ret = this.sendData();
+                MessageBox.Show(ret);
+                this.Close();
             }
-            
-            this.saveData();
-            string ret = this.sendData();
-            MessageBox.Show(ret);
-            this.Close();
+            catch (WebException ex) { MessageBox.Show("Сервер недоступен: " + ex.Message); }
         }
 
         private string sendDataImg(string fileName)
@@ -102,7 +105,7 @@ namespace TeleMedX
             {
                 byteArray = File.ReadAllBytes(fileName);
             }
-            var host = "http://results-server.example/addimg.php?id=" + this.textBoxCode.Text;
+            var host = "https://results-server.example/addimg.php?id=" + this.textBoxCode.Text;
             var webrequest = WebRequest.Create(host);
             webrequest.Method = "POST";
             webrequest.ContentType = "application/upload";
@@ -125,9 +128,9 @@ namespace TeleMedX
             System.Net.WebRequest request;
             
             if (this.updateCode != "")
-                request = WebRequest.Create("http://results-server.example/upd.php?id=" + this.textBoxCode.Text + "&pid=" + this.textBoxPatCode.Text + "&cid=" + this.clinikID + "&uid=" + this.updateCode);
+                request = WebRequest.Create("https://results-server.example/upd.php?id=" + this.textBoxCode.Text + "&pid=" + this.textBoxPatCode.Text + "&cid=" + this.clinikID + "&uid=" + this.updateCode);
             else 
-                request = WebRequest.Create("http://results-server.example/add.php?id=" + this.textBoxCode.Text + "&cid=" + this.clinikID + "&pid=" + this.textBoxPatCode.Text);
+                request = WebRequest.Create("https://results-server.example/add.php?id=" + this.textBoxCode.Text + "&cid=" + this.clinikID + "&pid=" + this.textBoxPatCode.Text);
             var postData = "desc=" + HttpUtility.UrlEncode(this.textBoxDesc.Text);
             postData += "&1=1";
             var data = Encoding.UTF8.GetBytes(postData);
@@ -284,7 +287,7 @@ namespace TeleMedX
                     textBoxDesc.Text += fieldList[i]+":\r\n\r\n";
                 }
             }
-            XmlNode ClinikNode = xm.GetElementById("clinik_id");
+            XmlNode ClinikNode = xm.SelectSingleNode("//*[@id='clinik_id']");
             clinikID = ClinikNode.InnerText;
         }
 
