@@ -174,7 +174,7 @@ namespace TeleMedX
         }
 
         private double scale = 1;
-        private void button3_Click(object sender, RoutedEventArgs e)
+        private void button4_Click(object sender, RoutedEventArgs e)
         {
             Matrix mat = image1.RenderTransform.Value;
             scale += 0.1;
@@ -182,7 +182,7 @@ namespace TeleMedX
             image1.LayoutTransform = new MatrixTransform(mat);
         }
 
-        private void button4_Click(object sender, RoutedEventArgs e)
+        private void button3_Click(object sender, RoutedEventArgs e)
         {
             Matrix mat = image1.RenderTransform.Value;
             scale -= 0.1; 
