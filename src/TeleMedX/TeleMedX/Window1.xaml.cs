@@ -63,7 +63,7 @@ namespace TeleMedX
                                 image1.Source = new BitmapImage(new Uri(appDir + "data/" + elemList.Item(i).Attributes.GetNamedItem("lb_image").InnerText));
                                 comboBox1.Items.Add(elemList.Item(i).Attributes.GetNamedItem("lb_image").InnerText);
                                 comboBox1.SelectedValue = elemList.Item(i).Attributes.GetNamedItem("lb_image").InnerText;
-                                label4.Content = 1.ToString() + " фото";
+                                label4.Content = "1 фото";
                             }
                             button3.IsEnabled = true;
                             button4.IsEnabled = true;
@@ -84,7 +84,7 @@ namespace TeleMedX
         {
             try
             {
-                string ms = new System.Net.WebClient().DownloadString("https://results-server.example/delimg.php?id=" + this.textBoxCode.Text);
+                new System.Net.WebClient().DownloadString("https://results-server.example/delimg.php?id=" + this.textBoxCode.Text);
                 for (int n = 0; n < comboBox1.Items.Count;n++ )
                 {
                     sendDataImg(appDir + "data/" + comboBox1.Items[n]);
