@@ -226,22 +226,22 @@ namespace TeleMedX
             XmlElement xmlElem = xm.DocumentElement;
             XmlNode xElem = xm.CreateNode(XmlNodeType.Element, "lbelem", null);
             xElem.InnerText = this.textBoxDesc.Text;
-            XmlAttribute xAttribute = xm.CreateAttribute("lb_code");
-            xAttribute.InnerText = this.textBoxCode.Text;
-            xElem.Attributes.Append(xAttribute);
-            XmlAttribute xAttribute2 = xm.CreateAttribute("lb_pcode");
-            xAttribute2.InnerText = this.textBoxPatCode.Text;
-            xElem.Attributes.Append(xAttribute2);
-            XmlAttribute xAttribute3 = xm.CreateAttribute("lb_image");
+            XmlAttribute codeAttribute = xm.CreateAttribute("lb_code");
+            codeAttribute.InnerText = this.textBoxCode.Text;
+            xElem.Attributes.Append(codeAttribute);
+            XmlAttribute pcodeAttribute = xm.CreateAttribute("lb_pcode");
+            pcodeAttribute.InnerText = this.textBoxPatCode.Text;
+            xElem.Attributes.Append(pcodeAttribute);
+            XmlAttribute imageAttribute = xm.CreateAttribute("lb_image");
             for (int i = 0; i < comboBox1.Items.Count;i++ )
             {
                 if (i != 0)
                 {
-                    xAttribute3.InnerText+="|";
+                    imageAttribute.InnerText+="|";
                 }
-                xAttribute3.InnerText+=comboBox1.Items[i];
+                imageAttribute.InnerText+=comboBox1.Items[i];
             }
-            xElem.Attributes.Append(xAttribute3);
+            xElem.Attributes.Append(imageAttribute);
             if (updateCode != "")
             {
                 // удаляем старый
